@@ -17,6 +17,15 @@ public sealed class ExtensionFilesTests
         using (var package = Program.ReadPackage()) return ExtensionFiles.Install(root, package);
     }
 
+    /// <summary>
+    /// Installs a package that holds the manifest but not manager.js.
+    /// </summary>
+    void InstallBroken() {
+        var stream = new MemoryStream();
+        using (var archive = new ZipArchive(stream, ZipArchiveMode.Create, true)) archive.CreateEntry("extension/manifest.json");
+        using (var broken = new ZipArchive(stream, ZipArchiveMode.Read)) ExtensionFiles.Install(root, broken);
+    }
+
     [Fact]
     public void VerifyPackageFindsBothEntries() {
         Assert.Equal(0, typeof(Program).Assembly.EntryPoint.Invoke(null, new object[] { new[] { "--verify-package" } }));
@@ -33,19 +42,24 @@ public sealed class ExtensionFilesTests
     [InlineData(true)]
     [InlineData(false)]
     public void LeftoverBackupIsRestoredOrDropped(bool extensionThere) {
+        // The broken package stops the run after the leftover is handled, so what stands in
+        // extension shows which copy was kept.
         Directory.CreateDirectory(Path.Combine(root, "extension.previous"));
-        if (extensionThere) Directory.CreateDirectory(Path.Combine(root, "extension"));
-        string installed = Install();
-        Assert.True(File.Exists(Path.Combine(installed, "manager.js")));
+        File.WriteAllText(Path.Combine(root, "extension.previous", "copy"), "previous");
+        if (extensionThere) {
+            Directory.CreateDirectory(Path.Combine(root, "extension"));
+            File.WriteAllText(Path.Combine(root, "extension", "copy"), "current");
+        }
+        Assert.Throws<IOException>(() => InstallBroken());
+        Assert.Equal(extensionThere ? "current" : "previous", File.ReadAllText(Path.Combine(root, "extension", "copy")));
         Assert.False(Directory.Exists(Path.Combine(root, "extension.previous")));
+        Assert.True(File.Exists(Path.Combine(Install(), "manager.js")));
     }
 
     [Fact]
     public void BrokenPackageKeepsEarlierExtension() {
         Install();
-        var stream = new MemoryStream();
-        using (var archive = new ZipArchive(stream, ZipArchiveMode.Create, true)) archive.CreateEntry("extension/manifest.json");
-        using (var broken = new ZipArchive(stream, ZipArchiveMode.Read)) Assert.Throws<IOException>(() => ExtensionFiles.Install(root, broken));
+        Assert.Throws<IOException>(() => InstallBroken());
         Assert.Empty(Directory.GetDirectories(root, "setup-*"));
         Assert.True(File.Exists(Path.Combine(root, "extension", "manager.js")));
     }
