@@ -6,13 +6,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Threading;
-using System.Threading.Tasks;
 using Xunit;
 
 public sealed class BrowserGuideTests
 {
     const string Page = "edge://extensions/";
-    internal static readonly string Browser = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/browser"));
+    static readonly string Browser = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/browser"));
     readonly string desktop = Path.Combine(Path.GetTempPath(), "uia-desktop-" + Guid.NewGuid().ToString("N"));
     readonly string folder = Path.Combine(Path.GetTempPath(), "extension-" + Guid.NewGuid().ToString("N"));
     readonly List<bool> guided = new List<bool>();
